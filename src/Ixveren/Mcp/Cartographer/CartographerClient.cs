@@ -225,7 +225,7 @@ public sealed class CartographerClient
                         Rank: rank,
                         Label: GetString(candidate, "label") ?? resolvedLabel ?? "(unnamed)",
                         Bbox: candidateBbox,
-                        Score: GetNumber(candidate, "score")));
+                        Confidence: GetNumber(candidate, "score")));
                 }
             }
 
