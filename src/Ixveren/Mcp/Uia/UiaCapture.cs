@@ -124,8 +124,19 @@ public static class UiaCapture
         UiaNode node = ToNode(element);
         if (node.IsEnabled && node.Patterns.Count > 0)
         {
-            // A copy without children, so the list does not repeat the tree.
-            interactive.Add(ToNode(element));
+            // A copy without children, so the list does not repeat the tree; it is taken from the
+            // node rather than read again across the process boundary.
+            interactive.Add(new UiaNode
+            {
+                Name = node.Name,
+                ControlType = node.ControlType,
+                AutomationId = node.AutomationId,
+                ClassName = node.ClassName,
+                IsEnabled = node.IsEnabled,
+                Bounds = node.Bounds,
+                Patterns = node.Patterns,
+                Value = node.Value,
+            });
         }
 
         if (depth < MaxDepth)
