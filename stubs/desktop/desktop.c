@@ -1,14 +1,16 @@
 /*
  * STAND-IN DESKTOP, not Windows. On a non-Windows host the build compiles this file into
- * user32.dll.so and gdi32.dll.so beside the program, so that Ixveren.Mcp's own Win32 code
- * (NativeMethods) runs against a plain, fixed desktop:
+ * user32.dll.so, gdi32.dll.so and kernel32.dll.so beside the program, so that Ixveren.Mcp's own
+ * Win32 code (NativeMethods) runs against a plain, fixed desktop:
  *   - a virtual screen of two 1280x800 monitors at 96 DPI, the second left of the primary;
- *   - a small table of top-level windows, one hidden and one minimized;
- *   - a foreground window that SetForegroundWindow and ShowWindow change;
+ *   - a small table of top-level windows, one hidden, one minimized and one maximized;
+ *   - a foreground window that ShowWindow changes, and SetForegroundWindow only when called from
+ *     the thread that owns it or from a thread attached to that thread's input;
  *   - a screen DC whose BitBlt leaves the bitmap as it is (a blank screen);
  *   - a cursor position and an input queue that accepts whatever is sent.
  * It exports only what NativeMethods declares. On Windows it is not built.
  */
+#define _GNU_SOURCE
 #include <stdint.h>
 #include <stddef.h>
 #include <unistd.h>
@@ -25,16 +27,18 @@ typedef struct {
     int visible;
     int minimized;
     uint32_t thread;
+    RECT normal;   /* where a maximized window is restored to; empty when it is not maximized */
 } Window;
 
 static Window windows[] = {
-    { 0x10010, "Inbox - Mail", { 100, 80, 900, 700 }, 1, 0, 4101 },
+    { 0x10010, "Inbox - Mail", { 0, 0, 1280, 800 }, 1, 0, 4101, { 100, 80, 900, 700 } },
     { 0x10020, "Calculator", { 940, 120, 1260, 620 }, 1, 0, 4102 },
     { 0x10030, "Quarterly report.txt - Editor", { 200, 150, 1000, 750 }, 1, 1, 4103 },
     { 0x10040, "Background Sync Helper", { 0, 0, 200, 100 }, 0, 0, 4104 },
 };
 static const int window_count = sizeof windows / sizeof windows[0];
 static intptr_t foreground = 0x10010;
+static uint32_t attached_from, attached_to;   /* the one input attachment in force */
 static int cursor_x, cursor_y;
 
 static Window *find(HWND hwnd)
@@ -98,12 +102,17 @@ BOOL EnumWindows(EnumWindowsProc callback, intptr_t param)
     return 1;
 }
 
-/* SW_HIDE hides, the minimize commands minimize, everything else shows and restores. */
+/* SW_HIDE hides, the minimize commands minimize, everything else shows and un-minimizes;
+ * SW_SHOWNORMAL and SW_RESTORE also bring a maximized window back to its normal rect. */
 BOOL ShowWindow(HWND hwnd, int command)
 {
     Window *w = find(hwnd);
     if (!w) return 0;
     BOOL was_visible = w->visible;
+    if ((command == 1 || command == 9) && !w->minimized && w->normal.right > w->normal.left) {
+        w->rect = w->normal;
+        w->normal = (RECT){ 0 };
+    }
     w->visible = command != 0;
     w->minimized = command == 2 || command == 6 || command == 7 || command == 11;
     if (!w->visible || w->minimized) {
@@ -112,7 +121,15 @@ BOOL ShowWindow(HWND hwnd, int command)
     return was_visible;
 }
 
-BOOL AttachThreadInput(uint32_t attach, uint32_t attach_to, BOOL on) { return attach != attach_to; }
+BOOL AttachThreadInput(uint32_t attach, uint32_t attach_to, BOOL on)
+{
+    if (attach == attach_to) return 0;
+    attached_from = on ? attach : 0;
+    attached_to = on ? attach_to : 0;
+    return 1;
+}
+
+uint32_t GetCurrentThreadId(void) { return (uint32_t)gettid(); }
 
 BOOL BringWindowToTop(HWND hwnd) { return find(hwnd) != NULL; }
 
@@ -120,6 +137,10 @@ BOOL SetForegroundWindow(HWND hwnd)
 {
     Window *w = find(hwnd);
     if (!w || !w->visible) return 0;
+    Window *owner = find((HWND)foreground);
+    uint32_t caller = GetCurrentThreadId();
+    if (owner && caller != owner->thread && !(attached_from == caller && attached_to == owner->thread))
+        return 0;
     foreground = w->handle;
     return 1;
 }

@@ -40,6 +40,16 @@ public class DesktopToolsTests
     }
 
     [Fact]
+    public void ActiveWindowLeavesAMaximizedWindowMaximized()
+    {
+        // The stand-in's mail window is maximized over the primary monitor.
+        string answer = Tools().ActiveWindow("Inbox");
+
+        Assert.Contains("activated=True", answer);
+        Assert.Contains("rect=x=0, y=0, w=1280, h=800", answer);
+    }
+
+    [Fact]
     public void ActiveWindowWithoutAMatchIsAnError()
     {
         // The hidden window's title does not count as a match.

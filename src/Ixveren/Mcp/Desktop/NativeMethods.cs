@@ -4,7 +4,7 @@ using System.Text;
 
 namespace Ixveren.Mcp.Desktop;
 
-/// <summary>The user32 and gdi32 entry points the desktop layer calls.</summary>
+/// <summary>The user32, gdi32 and kernel32 entry points the desktop layer calls.</summary>
 internal static class NativeMethods
 {
     internal delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
@@ -100,6 +100,9 @@ internal static class NativeMethods
     [DllImport("user32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     internal static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, [MarshalAs(UnmanagedType.Bool)] bool fAttach);
+
+    [DllImport("kernel32.dll")]
+    internal static extern uint GetCurrentThreadId();
 
     [DllImport("user32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]

@@ -194,6 +194,7 @@ public static class WindowInfo
     /// </remarks>
     public static ActivationOutcome ActivateByTitle(string partialTitle)
     {
+        const int SwShow = 5;
         const int SwRestore = 9;
 
         IReadOnlyList<WindowSnapshot> matches = FindVisibleByPartialTitle(partialTitle);
@@ -218,19 +219,20 @@ public static class WindowInfo
             ? 0
             : NativeMethods.GetWindowThreadProcessId(currentForeground, out _);
         uint targetThread = NativeMethods.GetWindowThreadProcessId(target.Handle, out _);
+        uint callingThread = NativeMethods.GetCurrentThreadId();
 
         bool attached = false;
         bool activated;
         try
         {
-            // Attaching a thread to itself fails, so attaching is skipped when the target already
-            // owns the foreground.
+            // This thread is attached to the foreground thread's input, so the request below counts
+            // as that thread's. Attaching is skipped when the target already owns the foreground.
             if (currentThread != 0 && currentThread != targetThread)
-                attached = NativeMethods.AttachThreadInput(currentThread, targetThread, true);
+                attached = NativeMethods.AttachThreadInput(callingThread, currentThread, true);
 
             // ShowWindow is called again here even when the window was not minimized, so the
-            // window is in a normal state before it is raised.
-            NativeMethods.ShowWindow(target.Handle, SwRestore);
+            // window is shown in its current state (a maximized one stays maximized) before it is raised.
+            NativeMethods.ShowWindow(target.Handle, SwShow);
             NativeMethods.BringWindowToTop(target.Handle);
             NativeMethods.SetForegroundWindow(target.Handle);
 
@@ -245,7 +247,7 @@ public static class WindowInfo
             // The detach happens only if the attach succeeded, so the input state of two unrelated
             // threads is never left linked.
             if (attached)
-                NativeMethods.AttachThreadInput(currentThread, targetThread, false);
+                NativeMethods.AttachThreadInput(callingThread, currentThread, false);
         }
 
         // The snapshot is retaken after activation, so rect and minimized state reflect the window
