@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using Ixveren.Mcp.Desktop;
 using Ixveren.Mcp.Runs;
 
 namespace Ixveren.Mcp;
@@ -23,13 +24,13 @@ public static class SelfTest
 
         try
         {
-            Ixveren.Mcp.Desktop.DisplayInfo.EnsureDpiAwareness();
+            DisplayInfo.EnsureDpiAwareness();
             Console.WriteLine("[1/5] DPI awareness");
-            Console.WriteLine(Indent(Ixveren.Mcp.Desktop.DisplayInfo.Describe()));
-            Ixveren.Mcp.Desktop.ScreenBounds virtualScreen = Ixveren.Mcp.Desktop.DisplayInfo.GetVirtualScreen();
-            double primaryScale = Ixveren.Mcp.Desktop.DisplayInfo.ToScale(
-                Ixveren.Mcp.Desktop.DisplayInfo.GetPrimaryDpi());
-            Console.WriteLine("      primary scale factor: " + Ixveren.Mcp.Desktop.DisplayInfo.FormatScale(primaryScale));
+            Console.WriteLine(Indent(DisplayInfo.Describe()));
+            ScreenBounds virtualScreen = DisplayInfo.GetVirtualScreen();
+            double primaryScale = DisplayInfo.ToScale(
+                DisplayInfo.GetPrimaryDpi());
+            Console.WriteLine("      primary scale factor: " + DisplayInfo.FormatScale(primaryScale));
 
             string tempRoot = Path.GetTempPath();
             // The millisecond timestamp gives each run its own directory, so repeated runs do not
@@ -44,16 +45,16 @@ public static class SelfTest
             int width;
             int height;
             string activeWindowTitle;
-            using (Ixveren.Mcp.Desktop.ScreenCaptureResult capture = Ixveren.Mcp.Desktop.ScreenCapture.Capture())
+            using (ScreenCaptureResult capture = ScreenCapture.Capture())
             {
                 // Screenshot paths come from the run log so the file names written into the JSONL
                 // match the files on disk.
                 beforePath = runLog.CreateScreenshotPath("before", 1);
-                Ixveren.Mcp.Desktop.ScreenCapture.SavePng(capture.Bitmap, beforePath);
+                ScreenCapture.SavePng(capture.Bitmap, beforePath);
                 width = capture.Width;
                 height = capture.Height;
                 activeWindowTitle = capture.ActiveWindowTitle;
-                Console.WriteLine($"      captured {width}x{height}, scale={Ixveren.Mcp.Desktop.DisplayInfo.FormatScale(capture.Scale)}, " +
+                Console.WriteLine($"      captured {width}x{height}, scale={DisplayInfo.FormatScale(capture.Scale)}, " +
                                   $"dpi={capture.Dpi}, activeWindowTitle=\"{activeWindowTitle}\"");
                 Console.WriteLine("      saved " + beforePath);
                 // Checked inside the using block while the capture is still alive; the bitmap is
@@ -86,9 +87,9 @@ public static class SelfTest
 
                 // The rectangle covers the whole 8x8 bitmap, so every pixel is counted in the
                 // fraction.
-                double sameFraction = Ixveren.Mcp.Desktop.ScreenCapture.ChangedFraction(identicalA, identicalA,
+                double sameFraction = ScreenCapture.ChangedFraction(identicalA, identicalA,
                     new Rectangle(0, 0, 8, 8), 16);
-                double halfFraction = Ixveren.Mcp.Desktop.ScreenCapture.ChangedFraction(identicalA, differentBitmap,
+                double halfFraction = ScreenCapture.ChangedFraction(identicalA, differentBitmap,
                     new Rectangle(0, 0, 8, 8), 16);
                 Console.WriteLine($"      pixel diff check: identical={sameFraction:0.000}, " +
                                   $"half-changed={halfFraction:0.000}");
