@@ -75,7 +75,7 @@ public static class SelfTest
             // A fresh 8x8 bitmap is uniform, so comparing it with itself must give 0. Four of
             // eight columns turn white, which is 32 of 64 pixels, so comparing it with the blank
             // bitmap is expected to give 0.5.
-            using (Bitmap identicalA = new Bitmap(8, 8, PixelFormat.Format32bppArgb))
+            using (Bitmap blankBitmap = new Bitmap(8, 8, PixelFormat.Format32bppArgb))
             using (Bitmap differentBitmap = new Bitmap(8, 8, PixelFormat.Format32bppArgb))
             using (Graphics graphics = Graphics.FromImage(differentBitmap))
             {
@@ -87,9 +87,9 @@ public static class SelfTest
 
                 // The rectangle covers the whole 8x8 bitmap, so every pixel is counted in the
                 // fraction.
-                double sameFraction = ScreenCapture.ChangedFraction(identicalA, identicalA,
+                double sameFraction = ScreenCapture.ChangedFraction(blankBitmap, blankBitmap,
                     new Rectangle(0, 0, 8, 8), 16);
-                double halfFraction = ScreenCapture.ChangedFraction(identicalA, differentBitmap,
+                double halfFraction = ScreenCapture.ChangedFraction(blankBitmap, differentBitmap,
                     new Rectangle(0, 0, 8, 8), 16);
                 Console.WriteLine($"      pixel diff check: identical={sameFraction:0.000}, " +
                                   $"half-changed={halfFraction:0.000}");
